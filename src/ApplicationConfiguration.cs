@@ -1,0 +1,11 @@
+internal static class ApplicationConfiguration
+{
+    public static void Initialize()
+    {
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+        // SystemAware scales once to the primary monitor's DPI at startup. AboutForm's 96-DPI
+        // AutoScale baseline relies on this.
+        Application.SetHighDpiMode(HighDpiMode.SystemAware);
+    }
+}

@@ -5,7 +5,6 @@ internal static class ApplicationConfiguration
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
         // SystemAware scales once to the primary monitor's DPI at startup. AboutForm's 96-DPI
-        // AutoScale baseline relies on this.
-        Application.SetHighDpiMode(HighDpiMode.SystemAware);
+        // AutoScale baseline relies on this. On net48 the mode is the DpiAwareness key in App.config.
     }
 }

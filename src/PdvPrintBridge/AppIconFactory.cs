@@ -19,7 +19,7 @@ internal static class AppIconFactory
           return _cached;
       }
 
-      var processPath = Environment.ProcessPath;
+      var processPath = System.Diagnostics.Process.GetCurrentProcess().MainModule?.FileName;
       // When launched through dotnet.exe, the associated icon would be the host's, not this app's.
       if (!string.IsNullOrWhiteSpace(processPath)
           && !string.Equals(Path.GetFileName(processPath), "dotnet.exe", StringComparison.OrdinalIgnoreCase))

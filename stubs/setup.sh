@@ -8,9 +8,13 @@ set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
 
 running() { [ "$(lpstat -r 2>/dev/null)" = "scheduler is running" ]; }
+# The queues print to file:/dev/null, which cupsd accepts only with FileDevice on; a cupsd that
+# runs without it is restarted.
+if ! grep -q '^FileDevice Yes' /etc/cups/cups-files.conf; then
+  echo 'FileDevice Yes' >> /etc/cups/cups-files.conf
+  pkill -x cupsd && sleep 1 || true
+fi
 if ! running; then
-  # The queues print to file:/dev/null, which cupsd accepts only with FileDevice on.
-  grep -q '^FileDevice Yes' /etc/cups/cups-files.conf || echo 'FileDevice Yes' >> /etc/cups/cups-files.conf
   cupsd
   for _ in $(seq 50); do running && break; sleep 0.1; done
 fi

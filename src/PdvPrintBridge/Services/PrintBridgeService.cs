@@ -124,9 +124,10 @@ internal sealed class PrintBridgeService : IDisposable
             RawPrinterHelper.SendBytes(endpoint.WindowsPrinterName, job, $"{AppBranding.AppName} - {endpoint.Alias} #{number}");
             _log.Info($"Job de '{endpoint.Alias}' (porta {endpoint.Port}): {job.Length} bytes enviados para '{endpoint.WindowsPrinterName}'.");
         }
-        catch (Win32Exception ex)
+        catch (Exception ex)
         {
-            _log.Error($"Falha ao imprimir job de '{endpoint.Alias}' (porta {endpoint.Port}) em '{endpoint.WindowsPrinterName}': erro do Windows {ex.NativeErrorCode} ({ex.Message}).");
+            var cause = ex is Win32Exception win32 ? $"erro do Windows {win32.NativeErrorCode} ({win32.Message})" : ex.Message;
+            _log.Error($"Falha ao imprimir job de '{endpoint.Alias}' (porta {endpoint.Port}) em '{endpoint.WindowsPrinterName}': {cause}.");
         }
     }
 

@@ -72,15 +72,16 @@ unsigned int StartDocPrinterA(printer_t *printer, unsigned int level, DOC_INFO_1
     if (info->pDatatype && strcasecmp(info->pDatatype, "RAW") != 0)
         return fail(ERROR_INVALID_DATATYPE);
 
+    unsigned int id = __sync_add_and_fetch(&job_id, 1);
     char path[4096];
     struct timespec now;
     clock_gettime(CLOCK_REALTIME, &now);
     snprintf(path, sizeof path, "%s/%s-%ld%09ld-%u.prn", dir, printer->name,
-             (long)now.tv_sec, now.tv_nsec, __sync_add_and_fetch(&job_id, 1));
+             (long)now.tv_sec, now.tv_nsec, id);
     printer->document = fopen(path, "wb");
     if (!printer->document)
         return fail(ERROR_WRITE_FAULT);
-    return job_id;
+    return id;
 }
 
 int StartPagePrinter(printer_t *printer)

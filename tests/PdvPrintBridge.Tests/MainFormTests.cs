@@ -1,4 +1,3 @@
-using System.Drawing.Printing;
 using PdvPrintBridge.Models;
 using PdvPrintBridge.Services;
 using Xunit;
@@ -80,7 +79,7 @@ public sealed class MainFormTests
         var combo = (DataGridViewComboBoxColumn)grid.Columns["WindowsPrinterName"];
 
         Assert.Contains("Fantasma", combo.Items.Cast<string>());
-        Assert.Contains(PrinterSettings.InstalledPrinters.Cast<string>().First(), combo.Items.Cast<string>());
+        Assert.Contains(FirstInstalledPrinter(), combo.Items.Cast<string>());
         Assert.Equal("Fantasma", grid.Rows[0].Cells["WindowsPrinterName"].Value);
 
         grid.Rows[0].Cells["Alias"].Value = "Balcão";

@@ -38,8 +38,6 @@ internal sealed class PrintBridgeService : IDisposable
     /// </summary>
     public void StartWithCurrentSettings()
     {
-        Stop();
-
         var endpoints = _settings.Printers.Where(p => p.Enabled).ToList();
         if (endpoints.Count == 0)
             throw new InvalidOperationException("Nenhuma impressora ativa configurada. Adicione ou ative uma impressora.");

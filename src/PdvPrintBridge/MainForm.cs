@@ -791,9 +791,9 @@ public sealed class MainForm : Form
         if (_allowClose)
             return;
 
-        // Closing only hides to the tray, unless ExitApplication has set _allowClose or the tray
-        // option is off.
-        if (_settings.MinimizeToTrayOnClose)
+        // A close by the user only hides to the tray, unless ExitApplication has set _allowClose or
+        // the tray option is off. A log off or shutdown always closes.
+        if (_settings.MinimizeToTrayOnClose && e.CloseReason == CloseReason.UserClosing)
         {
             e.Cancel = true;
             HideToTray();

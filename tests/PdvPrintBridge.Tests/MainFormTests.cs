@@ -1,3 +1,4 @@
+using System.Reflection;
 using PdvPrintBridge.Models;
 using PdvPrintBridge.Services;
 using Xunit;
@@ -127,6 +128,11 @@ public sealed class MainFormTests
         menu.Items.Cast<ToolStripItem>().Single(i => i.Text == "Abrir").PerformClick();
         Pump();
         Assert.True(form.Visible);
+
+        // A log off or shutdown is not cancelled by the tray option.
+        var logOff = new FormClosingEventArgs(CloseReason.WindowsShutDown, false);
+        typeof(Form).GetMethod("OnFormClosing", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(form, new object[] { logOff });
+        Assert.False(logOff.Cancel);
 
         menu.Items.Cast<ToolStripItem>().Single(i => i.Text == "Sair").PerformClick();
         Pump();

@@ -10,6 +10,7 @@ namespace PdvPrintBridge;
 /// </summary>
 internal sealed class AboutForm : Form
 {
+    private readonly PictureBox? _logoBox;
     private readonly PictureBox _mascotBox;
     private readonly Label _copiedLabel;
     private readonly System.Windows.Forms.Timer _copiedTimer;
@@ -39,10 +40,10 @@ internal sealed class AboutForm : Form
             BackColor = UiTheme.Header
         };
 
-        var logo = TryLoadImage(AssetPaths.Logo, new Size(140, 36), new Point(20, 10));
-        if (logo is not null)
+        _logoBox = TryLoadImage(AssetPaths.Logo, new Size(140, 36), new Point(20, 10));
+        if (_logoBox is not null)
         {
-            header.Controls.Add(logo);
+            header.Controls.Add(_logoBox);
         }
 
         var footer = new Panel
@@ -372,6 +373,8 @@ internal sealed class AboutForm : Form
             _copiedTimer.Dispose();
             _mascotBox?.Image?.Dispose();
             _mascotBox?.Dispose();
+            _logoBox?.Image?.Dispose();
+            _logoBox?.Dispose();
         }
 
         base.Dispose(disposing);

@@ -41,12 +41,12 @@ internal static class AppIconFactory
           }
       }
 
-      var appDir = Path.Combine(AppContext.BaseDirectory, "Assets", "DiinPrint.ico");
-      if (File.Exists(appDir))
+      var icoPath = Path.Combine(AppContext.BaseDirectory, "Assets", "DiinPrint.ico");
+      if (File.Exists(icoPath))
       {
           try
           {
-              _cached = new Icon(appDir);
+              _cached = new Icon(icoPath);
               return _cached;
           }
           catch
@@ -76,10 +76,10 @@ internal static class AppIconFactory
 
       // Last resort that needs no files: a Brand-coloured circle on the Header colour.
       using var fallback = new Bitmap(32, 32);
-      using var graphics2 = Graphics.FromImage(fallback);
-      graphics2.Clear(UiTheme.Header);
+      using var fallbackGraphics = Graphics.FromImage(fallback);
+      fallbackGraphics.Clear(UiTheme.Header);
       using var brush = new SolidBrush(UiTheme.Brand);
-      graphics2.FillEllipse(brush, 6, 6, 20, 20);
+      fallbackGraphics.FillEllipse(brush, 6, 6, 20, 20);
       _cached = (Icon)Icon.FromHandle(fallback.GetHicon()).Clone();
       return _cached;
     }

@@ -11,7 +11,7 @@ namespace PdvPrintBridge;
 internal sealed class AboutForm : Form
 {
     private readonly PictureBox? _logoBox;
-    private readonly PictureBox _mascotBox;
+    private readonly PictureBox? _mascotBox;
     private readonly Label _copiedLabel;
     private readonly System.Windows.Forms.Timer _copiedTimer;
 
@@ -335,7 +335,7 @@ internal sealed class AboutForm : Form
             return null;
         }
 
-        var box = new PictureBox
+        return new PictureBox
         {
             Image = Image.FromFile(path),
             Size = size,
@@ -343,8 +343,6 @@ internal sealed class AboutForm : Form
             SizeMode = PictureBoxSizeMode.Zoom,
             BackColor = Color.Transparent
         };
-
-        return box;
     }
 
     private static void OpenUrl(string url)
